@@ -38,7 +38,7 @@ namespace Merger
             // first four.
             string unfuckedName = fuckedName.Substring(0, fuckedName.Length - 9);
             Directory.CreateDirectory(destination);
-            Vars.logpath = Path.Combine(destination, fuckedName + "." + ext + ".log");
+            Vars.logpath = Path.Combine(destination, fuckedName + ext + ".log");
             // Where we move the first frame to, to create the thumbnail
             string thumbnailFolder = Path.Combine(destination, "thumbnails");
             if (!Directory.Exists(thumbnailFolder))
@@ -76,8 +76,8 @@ namespace Merger
         {
             string inputVideo = Path.Combine(src, name + ".avi");
             string inputAudio = Path.Combine(src, name + ".wav");
-            // ext is appended with no separator, so it must carry its own dot (".webm"). The log
-            // name in Main adds a dot of its own.
+            // ext is appended with no separator, so it must carry its own dot (".webm"), as it
+            // does in the log name in Main.
             string output = Path.Combine(dst, unfuckedName + ext);
             if (!File.Exists(inputVideo))
             {
@@ -149,7 +149,6 @@ namespace Merger
             // The list is deleted only after ffmpeg returns, because ffmpeg reads it during the
             // run.
             File.Delete(listFile);
-            File.Create(listFile).Close();
         }
 
         /// <summary>

@@ -15,13 +15,14 @@ namespace Merger.Tests
         const string Name = "Clip_2026-12-13_20-15-03";
         const string ShortName = "Clip_2026-12-13";
         readonly string dir = Directory.CreateTempSubdirectory("merger").FullName;
+        string Tmp => Directory.CreateDirectory(Path.Combine(dir, "tmp")).FullName;
 
         public void Dispose()
         {
             Directory.Delete(dir, true);
         }
 
-        static string Run(string workDir, string file, params string[] args)
+        string Run(string workDir, string file, params string[] args)
         {
             var info = new ProcessStartInfo(file, args)
             {
@@ -29,6 +30,7 @@ namespace Merger.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
+            info.Environment["TMPDIR"] = Tmp;
             using (var process = Process.Start(info))
             {
                 var error = process.StandardError.ReadToEndAsync();
@@ -62,7 +64,7 @@ namespace Merger.Tests
             Ffmpeg("sine=frequency=440:duration=3", Name + ".wav");
         }
 
-        static string Probe(string file, params string[] args)
+        string Probe(string file, params string[] args)
         {
             return Run("", "ffprobe", new[] { "-v", "error", "-of", "csv=p=0" }.Concat(args).Append(file).ToArray()).Trim();
         }
@@ -83,7 +85,8 @@ namespace Merger.Tests
             Assert.Equal("video\naudio", Probe(output, "-show_entries", "stream=codec_type"));
             Assert.Equal(File.ReadAllBytes(Path.Combine(dir, Name, "1.jpg")),
                 File.ReadAllBytes(Path.Combine(dir, "out", "thumbnails", ShortName + ".jpg")));
-            Assert.Contains("Input #0", File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(dir, "out"), "*.log"))));
+            Assert.Contains("Input #0", File.ReadAllText(Path.Combine(dir, "out", Name + ".mkv.log")));
+            Assert.Empty(Directory.GetFileSystemEntries(Tmp));
             Assert.True(File.Exists(marker));
         }
 
