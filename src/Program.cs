@@ -48,7 +48,7 @@ namespace Merger
 
             if (mergeMode == "Video")
             {
-                MergeVideo(source, destination, fuckedName, ext, fps, videoBitrate, unfuckedName, audioBitrate, audioSampleRate);
+                MergeVideo(source, destination, fuckedName, ext, vCodec, fps, videoBitrate, unfuckedName, audioBitrate, audioSampleRate);
                 // now do thumbnail stuff
                 string lowestFile = FileHelpers.GetLowestNumericFile(Path.Combine(source, fuckedName));
                 File.Copy(Path.Combine(source, fuckedName, lowestFile),
@@ -57,7 +57,7 @@ namespace Merger
             }
             else if (mergeMode == "ImageSequence")
             {
-                MergeImageSequence(source, destination, fuckedName, ext, fps, total, videoBitrate, unfuckedName, audioBitrate, audioSampleRate);
+                MergeImageSequence(source, destination, fuckedName, ext, vCodec, fps, total, videoBitrate, unfuckedName, audioBitrate, audioSampleRate);
                 // now do the same thumbnail stuff
                 string lowestFile = FileHelpers.GetLowestNumericFile(Path.Combine(source, fuckedName));
                 File.Copy(Path.Combine(source, fuckedName, lowestFile),
@@ -72,7 +72,7 @@ namespace Merger
             File.Create(Path.Combine(AppContext.BaseDirectory, fuckedName + "TEMP_MPY_wvf_snd.mp3.log")).Close();
         }
 
-        static void MergeVideo(string src, string dst, string name, string ext, int fps, int videoBitrate, string unfuckedName, int audioBitrate, int audioSampleRate)
+        static void MergeVideo(string src, string dst, string name, string ext, string vCodec, int fps, int videoBitrate, string unfuckedName, int audioBitrate, int audioSampleRate)
         {
             string inputVideo = Path.Combine(src, name + ".avi");
             string inputAudio = Path.Combine(src, name + ".wav");
@@ -85,18 +85,18 @@ namespace Merger
                 return;
             }
 
-            string vcodecArg = "-c:v libsvtav1";
+            string vcodecArg = GetCodecArg(ext, vCodec);
             // A bitrate of 0 or less leaves out -b:v, so the encoder picks its own rate.
             string videoRateArg = videoBitrate > 0 ? $"-b:v {videoBitrate}" : string.Empty;
-            string audioRateArg = audioBitrate > 0 ? $"{audioBitrate}" : string.Empty;
+            string audioRateArg = audioBitrate > 0 ? $"-b:a {audioBitrate}" : string.Empty;
             string ffmpegArgs = File.Exists(inputAudio)
-                ? $"-y -i \"{inputVideo}\" -i \"{inputAudio}\" {vcodecArg} {videoRateArg} -r {fps} -c:a aac -b:a {audioRateArg} -ar {audioSampleRate} -shortest \"{output}\""
+                ? $"-y -i \"{inputVideo}\" -i \"{inputAudio}\" {vcodecArg} {videoRateArg} -r {fps} -c:a {(ext == ".webm" ? "libvorbis" : "aac")} {audioRateArg} -ar {audioSampleRate} -shortest \"{output}\""
                 : $"-y -i \"{inputVideo}\" {vcodecArg} {videoRateArg} -r {fps} \"{output}\"";
 
             FFmpeg_runner.RunFfmpeg(ffmpegArgs, "Merging video", Vars.logpath);
         }
 
-        static void MergeImageSequence(string src, string dst, string name, string ext, int fps, int total, int videoBitrate, string unfuckedName, int audioBitrate, int audioSampleRate)
+        static void MergeImageSequence(string src, string dst, string name, string ext, string vCodec, int fps, int total, int videoBitrate, string unfuckedName, int audioBitrate, int audioSampleRate)
         {
             string folder = Path.Combine(src, name);
 
@@ -135,14 +135,14 @@ namespace Merger
 
             string inputAudio = Path.Combine(src, name + ".wav");
             string output = Path.Combine(dst, unfuckedName + ext);
-            string vcodecArg = "-c:v libsvtav1";
+            string vcodecArg = GetCodecArg(ext, vCodec);
             string videoRateArg = videoBitrate > 0 ? $"-b:v {videoBitrate}" : string.Empty;
-            string audioRateArg = audioBitrate > 0 ? $"{audioBitrate}" : string.Empty;
+            string audioRateArg = audioBitrate > 0 ? $"-b:a {audioBitrate}" : string.Empty;
             // -r comes before -i so it sets the input rate of the concat stream. -safe 0 lets the
             // list hold absolute paths. -shortest ends the output at whichever of the video and
             // the audio runs out first.
             string ffmpegArgs = File.Exists(inputAudio)
-                ? $"-y -r {fps} -f concat -safe 0 -i \"{listFile}\" -i \"{inputAudio}\" {vcodecArg} {videoRateArg} -c:a aac -b:a {audioRateArg} -ar {audioSampleRate} -shortest \"{output}\""
+                ? $"-y -r {fps} -f concat -safe 0 -i \"{listFile}\" -i \"{inputAudio}\" {vcodecArg} {videoRateArg} -c:a {(ext == ".webm" ? "libvorbis" : "aac")} {audioRateArg} -ar {audioSampleRate} -shortest \"{output}\""
                 : $"-y -r {fps} -f concat -safe 0 -i \"{listFile}\" {vcodecArg} {videoRateArg} \"{output}\"";
 
             FFmpeg_runner.RunFfmpeg(ffmpegArgs, "Building video from image sequence", Vars.logpath);

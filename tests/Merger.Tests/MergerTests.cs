@@ -78,14 +78,14 @@ namespace Merger.Tests
             string marker = Path.Combine(AppContext.BaseDirectory, Name + "TEMP_MPY_wvf_snd.mp3.log");
             File.Delete(marker);
 
-            Merge(Ini("ImageSequence", ".mkv", "svt-av1", 20, 128000, 48000));
+            Merge(Ini("ImageSequence", ".webm", "vp8", 20, 0, 44100));
 
-            string output = Path.Combine(dir, "out", ShortName + ".mkv");
+            string output = Path.Combine(dir, "out", ShortName + ".webm");
             Assert.Equal("19", Probe(output, "-count_frames", "-select_streams", "v:0", "-show_entries", "stream=nb_read_frames"));
-            Assert.Equal("video\naudio", Probe(output, "-show_entries", "stream=codec_type"));
+            Assert.Equal("vp8,video\nvorbis,audio", Probe(output, "-show_entries", "stream=codec_name,codec_type"));
             Assert.Equal(File.ReadAllBytes(Path.Combine(dir, Name, "1.jpg")),
                 File.ReadAllBytes(Path.Combine(dir, "out", "thumbnails", ShortName + ".jpg")));
-            Assert.Contains("Input #0", File.ReadAllText(Path.Combine(dir, "out", Name + ".mkv.log")));
+            Assert.Contains("Input #0", File.ReadAllText(Path.Combine(dir, "out", Name + ".webm.log")));
             Assert.Empty(Directory.GetFileSystemEntries(Tmp));
             Assert.True(File.Exists(marker));
         }
@@ -98,7 +98,9 @@ namespace Merger.Tests
 
             Merge(Ini("Video", ".mp4", "vp9", 20, 128000, 48000));
 
-            Assert.Equal("video\naudio", Probe(Path.Combine(dir, "out", ShortName + ".mp4"), "-show_entries", "stream=codec_type"));
+            string output = Path.Combine(dir, "out", ShortName + ".mp4");
+            Assert.Equal("video\naudio", Probe(output, "-show_entries", "stream=codec_type"));
+            Assert.Equal("aac", Probe(output, "-select_streams", "a", "-show_entries", "stream=codec_name"));
             Assert.True(File.Exists(Path.Combine(dir, "out", "thumbnails", ShortName + ".jpg")));
         }
 
