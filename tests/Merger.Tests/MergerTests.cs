@@ -47,9 +47,9 @@ namespace Merger.Tests
             return Run(dir, "dotnet", Path.Combine(AppContext.BaseDirectory, "Merger.dll"));
         }
 
-        string[] Ini(string mode, string ext, string codec, int total, int audioBitrate, int audioSampleRate)
+        string[] Ini(string mode, string ext, string codec, int audioBitrate, int audioSampleRate)
         {
-            return new[] { mode, Name, dir, Path.Combine(dir, "out"), ext, "10", codec, total.ToString(), "0", audioBitrate.ToString(), audioSampleRate.ToString() };
+            return new[] { mode, Name, dir, Path.Combine(dir, "out"), ext, "10", codec, "20", "0", audioBitrate.ToString(), audioSampleRate.ToString() };
         }
 
         void Ffmpeg(string lavfi, params string[] output)
@@ -78,7 +78,7 @@ namespace Merger.Tests
             string marker = Path.Combine(AppContext.BaseDirectory, Name + "TEMP_MPY_wvf_snd.mp3.log");
             File.Delete(marker);
 
-            Merge(Ini("ImageSequence", ".webm", "vp8", 20, 0, 44100));
+            Merge(Ini("ImageSequence", ".webm", "vp8", 0, 44100));
 
             string output = Path.Combine(dir, "out", ShortName + ".webm");
             Assert.Equal("19", Probe(output, "-count_frames", "-select_streams", "v:0", "-show_entries", "stream=nb_read_frames"));
@@ -96,7 +96,7 @@ namespace Merger.Tests
             MakeInputs();
             Ffmpeg("testsrc=size=128x96:rate=10", "-t", "2", "-c:v", "mpeg4", Name + ".avi");
 
-            Merge(Ini("Video", ".mp4", "vp9", 20, 128000, 48000));
+            Merge(Ini("Video", ".mp4", "vp9", 128000, 48000));
 
             string output = Path.Combine(dir, "out", ShortName + ".mp4");
             Assert.Equal("video\naudio", Probe(output, "-show_entries", "stream=codec_type"));
@@ -108,9 +108,9 @@ namespace Merger.Tests
         public void ChecksReportWhatIsMissing()
         {
             Assert.Contains("MergeInfo.ini is missing data.", Merge("ImageSequence", Name, dir));
-            Assert.Contains("Unknown MergeMode: Slideshow", Merge(Ini("Slideshow", ".mkv", "vp8", 20, 128000, 48000)));
-            Assert.Contains("Missing video file:", Merge(Ini("Video", ".mkv", "vp8", 20, 128000, 48000)));
-            Assert.Contains("Frame folder not found:", Merge(Ini("ImageSequence", ".mkv", "vp8", 20, 128000, 48000)));
+            Assert.Contains("Unknown MergeMode: Slideshow", Merge(Ini("Slideshow", ".mkv", "vp8", 128000, 48000)));
+            Assert.Contains("Missing video file:", Merge(Ini("Video", ".mkv", "vp8", 128000, 48000)));
+            Assert.Contains("Frame folder not found:", Merge(Ini("ImageSequence", ".mkv", "vp8", 128000, 48000)));
         }
 
         [Fact]
