@@ -46,9 +46,11 @@ namespace Merger
                 Directory.CreateDirectory(thumbnailFolder);
             }
 
+            // Stays nonzero unless a merge runs and ffmpeg exits with 0.
+            int result = 1;
             if (mergeMode == "Video")
             {
-                MergeVideo(source, destination, fuckedName, ext, vCodec, fps, videoBitrate, unfuckedName, audioBitrate, audioSampleRate);
+                result = MergeVideo(source, destination, fuckedName, ext, vCodec, fps, videoBitrate, unfuckedName, audioBitrate, audioSampleRate);
                 // now do thumbnail stuff
                 string lowestFile = FileHelpers.GetLowestNumericFile(Path.Combine(source, fuckedName));
                 File.Copy(Path.Combine(source, fuckedName, lowestFile),
@@ -57,7 +59,7 @@ namespace Merger
             }
             else if (mergeMode == "ImageSequence")
             {
-                MergeImageSequence(source, destination, fuckedName, ext, vCodec, fps, total, videoBitrate, unfuckedName, audioBitrate, audioSampleRate);
+                result = MergeImageSequence(source, destination, fuckedName, ext, vCodec, fps, total, videoBitrate, unfuckedName, audioBitrate, audioSampleRate);
                 // now do the same thumbnail stuff
                 string lowestFile = FileHelpers.GetLowestNumericFile(Path.Combine(source, fuckedName));
                 File.Copy(Path.Combine(source, fuckedName, lowestFile),
@@ -69,10 +71,11 @@ namespace Merger
                 Console.WriteLine($"Unknown MergeMode: {mergeMode}");
             }
             // Tell the program this worked.
-            File.Create(Path.Combine(AppContext.BaseDirectory, fuckedName + "TEMP_MPY_wvf_snd.mp3.log")).Close();
+            if (result == 0)
+                File.Create(Path.Combine(AppContext.BaseDirectory, fuckedName + "TEMP_MPY_wvf_snd.mp3.log")).Close();
         }
 
-        static void MergeVideo(string src, string dst, string name, string ext, string vCodec, int fps, int videoBitrate, string unfuckedName, int audioBitrate, int audioSampleRate)
+        static int MergeVideo(string src, string dst, string name, string ext, string vCodec, int fps, int videoBitrate, string unfuckedName, int audioBitrate, int audioSampleRate)
         {
             string inputVideo = Path.Combine(src, name + ".avi");
             string inputAudio = Path.Combine(src, name + ".wav");
@@ -82,7 +85,7 @@ namespace Merger
             if (!File.Exists(inputVideo))
             {
                 Console.WriteLine($"Missing video file: {inputVideo}");
-                return;
+                return 1;
             }
 
             string vcodecArg = GetCodecArg(ext, vCodec);
@@ -93,17 +96,17 @@ namespace Merger
                 ? $"-y -i \"{inputVideo}\" -i \"{inputAudio}\" {vcodecArg} {videoRateArg} -r {fps} -c:a {(ext == ".webm" ? "libvorbis" : "aac")} {audioRateArg} -ar {audioSampleRate} -shortest \"{output}\""
                 : $"-y -i \"{inputVideo}\" {vcodecArg} {videoRateArg} -r {fps} \"{output}\"";
 
-            FFmpeg_runner.RunFfmpeg(ffmpegArgs, "Merging video", Vars.logpath);
+            return FFmpeg_runner.RunFfmpeg(ffmpegArgs, "Merging video", Vars.logpath);
         }
 
-        static void MergeImageSequence(string src, string dst, string name, string ext, string vCodec, int fps, int total, int videoBitrate, string unfuckedName, int audioBitrate, int audioSampleRate)
+        static int MergeImageSequence(string src, string dst, string name, string ext, string vCodec, int fps, int total, int videoBitrate, string unfuckedName, int audioBitrate, int audioSampleRate)
         {
             string folder = Path.Combine(src, name);
 
             if (!Directory.Exists(folder))
             {
                 Console.WriteLine($"Frame folder not found: {folder}");
-                return;
+                return 1;
             }
 
             // GetTempFileName creates an empty file with a unique name, and the writer below
@@ -145,10 +148,11 @@ namespace Merger
                 ? $"-y -r {fps} -f concat -safe 0 -i \"{listFile}\" -i \"{inputAudio}\" {vcodecArg} {videoRateArg} -c:a {(ext == ".webm" ? "libvorbis" : "aac")} {audioRateArg} -ar {audioSampleRate} -shortest \"{output}\""
                 : $"-y -r {fps} -f concat -safe 0 -i \"{listFile}\" {vcodecArg} {videoRateArg} \"{output}\"";
 
-            FFmpeg_runner.RunFfmpeg(ffmpegArgs, "Building video from image sequence", Vars.logpath);
+            int exitCode = FFmpeg_runner.RunFfmpeg(ffmpegArgs, "Building video from image sequence", Vars.logpath);
             // The list is deleted only after ffmpeg returns, because ffmpeg reads it during the
             // run.
             File.Delete(listFile);
+            return exitCode;
         }
 
         /// <summary>

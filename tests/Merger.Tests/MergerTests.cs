@@ -15,6 +15,7 @@ namespace Merger.Tests
         const string Name = "Clip_2026-12-13_20-15-03";
         const string ShortName = "Clip_2026-12-13";
         readonly string dir = Directory.CreateTempSubdirectory("merger").FullName;
+        readonly string marker = Path.Combine(AppContext.BaseDirectory, Name + "TEMP_MPY_wvf_snd.mp3.log");
         string Tmp => Directory.CreateDirectory(Path.Combine(dir, "tmp")).FullName;
 
         public void Dispose()
@@ -75,7 +76,6 @@ namespace Merger.Tests
             MakeInputs();
             File.Delete(Path.Combine(dir, Name, "0.jpg"));
             File.Delete(Path.Combine(dir, Name, "5.jpg"));
-            string marker = Path.Combine(AppContext.BaseDirectory, Name + "TEMP_MPY_wvf_snd.mp3.log");
             File.Delete(marker);
 
             Merge(Ini("ImageSequence", ".webm", "vp8", 0, 44100));
@@ -96,19 +96,29 @@ namespace Merger.Tests
             MakeInputs();
             Ffmpeg("testsrc=size=128x96:rate=10", "-t", "2", "-c:v", "mpeg4", Name + ".avi");
 
-            Merge(Ini("Video", ".mp4", "vp9", 128000, 48000));
+            File.Delete(marker);
+
+            Merge(Ini("Video", ".mp4", "vp9", 0, 48000));
 
             string output = Path.Combine(dir, "out", ShortName + ".mp4");
             Assert.Equal("video\naudio", Probe(output, "-show_entries", "stream=codec_type"));
             Assert.Equal("aac", Probe(output, "-select_streams", "a", "-show_entries", "stream=codec_name"));
             Assert.True(File.Exists(Path.Combine(dir, "out", "thumbnails", ShortName + ".jpg")));
+            Assert.True(File.Exists(marker));
+
+            File.Delete(marker);
+            File.WriteAllText(Path.Combine(dir, Name + ".avi"), "");
+            Merge(Ini("Video", ".mp4", "vp9", 0, 48000));
+            Assert.False(File.Exists(marker));
         }
 
         [Fact]
         public void ChecksReportWhatIsMissing()
         {
+            File.Delete(marker);
             Assert.Contains("MergeInfo.ini is missing data.", Merge("ImageSequence", Name, dir));
             Assert.Contains("Unknown MergeMode: Slideshow", Merge(Ini("Slideshow", ".mkv", "vp8", 128000, 48000)));
+            Assert.False(File.Exists(marker));
             Assert.Contains("Missing video file:", Merge(Ini("Video", ".mkv", "vp8", 128000, 48000)));
             Assert.Contains("Frame folder not found:", Merge(Ini("ImageSequence", ".mkv", "vp8", 128000, 48000)));
         }
