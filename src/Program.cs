@@ -322,13 +322,12 @@ namespace Merger
                         {
                             if (!string.IsNullOrEmpty(e.Data))
                             {
-                                string output = e.Data;
-                                Console.WriteLine(output); // Print to console
+                                Console.WriteLine(e.Data); // Print to console
                                 // The output and error handlers run on pool threads and can fire
                                 // at the same time, so writes to the one writer are serialized.
                                 lock (logWriter) // Ensure thread safety
                                 {
-                                    logWriter.WriteLine(output); // Write to log file
+                                    logWriter.WriteLine(e.Data); // Write to log file
                                 }
                             }
                         };
@@ -337,11 +336,10 @@ namespace Merger
                         {
                             if (!string.IsNullOrEmpty(e.Data))
                             {
-                                string error = e.Data;
-                                Console.WriteLine(error); // Print error to console
+                                Console.WriteLine(e.Data); // Print error to console
                                 lock (logWriter) // Ensure thread safety
                                 {
-                                    logWriter.WriteLine(error); // Write error to log file
+                                    logWriter.WriteLine(e.Data); // Write error to log file
                                 }
                             }
                         };
